@@ -28,4 +28,4 @@ CREATE USER IF NOT EXISTS 'mirezo'@'127.0.0.1' IDENTIFIED BY 'mirezo';
 GRANT ALL ON control.* TO 'mirezo'@'localhost';
 GRANT ALL ON control.* TO 'mirezo'@'127.0.0.1';
 SQL
-dotnet test Security.sln
+dotnet test Security.slnx
