@@ -3,6 +3,7 @@
 # with lower_case_table_names=1, with the user and schema of the license library's shipped settings.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+export PATH="$PATH:/usr/sbin"
 DATA=/tmp/mirezo-mariadb
 SOCK=$DATA/mysqld.sock
 if ! command -v mariadbd >/dev/null; then

@@ -55,7 +55,7 @@ namespace System.Data.SqlClient
 
     public class SqlParameter
     {
-        public string ParameterName;
+        public string ParameterName { get; set; }
         public object Value { get; set; }
     }
 

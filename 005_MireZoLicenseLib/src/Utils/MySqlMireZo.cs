@@ -27,7 +27,11 @@ namespace MireZo.LicenseLib.Utils
             {
                 if (connection != null)
                     connection.Dispose();
-                LogError(_log, e);
+                if (_log != null)
+                {
+                    if (_log.IsErrorEnabled)
+                        _log.Error(string.Format("Exception in {0}: {1}", Common.GetClassAndMethodName(), e.ToString()));
+                }
                 if (rethrow)
                     throw;
                 return null;
@@ -93,7 +97,11 @@ namespace MireZo.LicenseLib.Utils
             }
             catch (Exception e)
             {
-                LogError(_log, e);
+                if (_log != null)
+                {
+                    if (_log.IsErrorEnabled)
+                        _log.Error(string.Format("Exception in {0}: {1}", Common.GetClassAndMethodName(), e.ToString()));
+                }
                 if (rethrow)
                     throw;
                 return null;
@@ -108,15 +116,6 @@ namespace MireZo.LicenseLib.Utils
         private static int ToId(object value)
         {
             return (value == null || value is DBNull) ? CommonNumConst.INSTANCELICENSE_DOESNT_EXIST : Convert.ToInt32(value);
-        }
-
-        private static void LogError(ILog _log, Exception e)
-        {
-            if (_log != null)
-            {
-                if (_log.IsErrorEnabled)
-                    _log.Error(string.Format("Exception in {0}: {1}", Common.GetClassAndMethodName(), e.ToString()));
-            }
         }
     }
 }
