@@ -83,9 +83,10 @@ namespace MireZo.LicenseLib.Utils
                     if (configuration == null)
                     {
                         configuration = new Configuration();
-                        Common.ReadAppConfiguration(_log, ref configuration, true);
+                        Common.ReadAppConfiguration(null, ref configuration, true);
                     }
-                    connection = ownConnection = ConnectMySql(configuration, _log, true);
+                    // Both rethrow, so a failure is logged once, by the catch below.
+                    connection = ownConnection = ConnectMySql(configuration, null, true);
                 }
                 using (MySqlCommand cmd = connection.CreateCommand())
                 {
