@@ -38,7 +38,7 @@ public class LogonTriggerTests : IDisposable
     public void LogonIsReportedWithItsSession()
     {
         Guid connectionId = Guid.NewGuid();
-        SqlServerHost.OpenSession(57, connectionId, "Report Builder");
+        SqlServerHost.OpenSession(57, connectionId, "Sales & Reports");
         Logon(57, "alice", "ws01");
         SqlServerHost.CloseSession(57);
         // A session that the host does not hold is still reported, with the defaults.
@@ -46,7 +46,7 @@ public class LogonTriggerTests : IDisposable
 
         Assert.Equal(2, notifications.Count);
         var first = notifications[0];
-        Assert.Equal(new[] { "alice", "ws01", "57", "7", connectionId.ToString(), "Report Builder" },
+        Assert.Equal(new[] { "alice", "ws01", "57", "7", connectionId.ToString(), "Sales & Reports" },
             new[] { first["loginName"], first["host"], first["spId"], first["instanceId"], first["connection_id"], first["appName"] });
         Assert.Equal(Guid.Empty.ToString(), notifications[1]["connection_id"]);
         Assert.Equal("", notifications[1]["appName"]);

@@ -77,7 +77,7 @@ public class StoredProcedures
                     
                     try
                     {
-                        string uri = string.Format("http://{0}:7999/nonmirezologin.xml?key=1234&posttime={1}&spId={2}&instanceId={3}&loginName={4}&host={5}&connection_id={6}&appName={7}", mirezoHost.ToString(), postTime.ToString(), spId.ToString(), instanceId.ToString(), loginName.ToString(), host.ToString(), connection_id, appName);
+                        string uri = string.Format("http://{0}:7999/nonmirezologin.xml?key=1234&posttime={1}&spId={2}&instanceId={3}&loginName={4}&host={5}&connection_id={6}&appName={7}", mirezoHost.ToString(), postTime.ToString(), spId.ToString(), instanceId.ToString(), Uri.EscapeDataString(loginName.ToString()), Uri.EscapeDataString(host.ToString()), connection_id, Uri.EscapeDataString(appName));
                         HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(uri);
                         // Waits at most 5000 ms (five seconds) on the proxy; a timeout or HTTP
                         // error is ignored.
