@@ -22,7 +22,7 @@ if ! mariadb-admin --socket="$SOCK" -uroot ping >/dev/null 2>&1; then
         sleep 1
     done
 fi
-mariadb --socket="$SOCK" -uroot < 005_MireZoLicenseLib/sql/control.sql
+mariadb --socket="$SOCK" -uroot < MireZoLicenseLib/sql/control.sql
 mariadb --socket="$SOCK" -uroot <<'SQL'
 CREATE USER IF NOT EXISTS 'mirezo'@'localhost' IDENTIFIED BY 'mirezo';
 CREATE USER IF NOT EXISTS 'mirezo'@'127.0.0.1' IDENTIFIED BY 'mirezo';
