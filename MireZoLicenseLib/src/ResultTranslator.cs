@@ -46,8 +46,7 @@ namespace MireZo.LicenseLib {
         /// </summary>
         public static string GetReturnValueDescription(LicenseLibRetVal retVal) {
             String retValStr = string.Empty;
-            ResultTranslator translator = null;
-            translator = ResultTranslatorInstance;
+            ResultTranslator translator = ResultTranslatorInstance;
             try {
                 if (!translator.stringValues.TryGetValue(retVal, out retValStr)) {
                     retValStr = string.Format("Return value:{0}, description is missing", retVal.ToString());
